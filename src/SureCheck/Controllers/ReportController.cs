@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 using SureCheck.Models;
 using WelroLia;
 using Microsoft.Extensions.Primitives;
-using SureCheck.SignalR;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.AspNetCore.SpaServices.AngularCli;

@@ -421,6 +421,65 @@ namespace SureCheck.Controllers
             }
         }
 
+        private static IEnumerable<string> GetActionArguments(ActionCollection actions)
+        {
+            return from action in actions
+                   where action is ExecAction
+                   let a = action as ExecAction
+                   select a.Arguments;
+        }
+
+        private static IEnumerable<TaskDailyTrigger> GetTaskDailyTriggers(TriggerCollection triggers)
+        {
+            return from trigger in triggers
+                   where trigger is DailyTrigger
+                   let t = trigger as DailyTrigger
+                   select new TaskDailyTrigger
+                   {
+                       StartDay = GetDay(t.StartBoundary),
+                       StartTime = GetTime(t.StartBoundary),
+                       DaysInterval = t.DaysInterval
+                   };
+        }
+
+        private static IEnumerable<TaskWeeklyTrigger> GetTaskWeeklyTriggers(TriggerCollection triggers)
+        {
+            return from trigger in triggers
+                   where trigger is WeeklyTrigger
+                   let t = trigger as WeeklyTrigger
+                   select new TaskWeeklyTrigger
+                   {
+                       StartDay = GetDay(t.StartBoundary),
+                       StartTime = GetTime(t.StartBoundary),
+                       WeeksInterval = t.WeeksInterval,
+                       DaysOfWeek = (short)t.DaysOfWeek
+                   };
+        }
+
+        private static IEnumerable<TaskMonthlyTrigger> GetTaskMonthlyTriggers(TriggerCollection triggers)
+        {
+            return from trigger in triggers
+                   where trigger is MonthlyTrigger
+                   let t = trigger as MonthlyTrigger
+                   select new TaskMonthlyTrigger
+                   {
+                       StartDay = GetDay(t.StartBoundary),
+                       StartTime = GetTime(t.StartBoundary),
+                       DaysOfMonth = t.DaysOfMonth
+                   };
+        }
+
+        private static IEnumerable<TaskTrigger> GetTaskOneTimeTriggers(TriggerCollection triggers)
+        {
+            return from trigger in triggers
+                   where trigger is TimeTrigger
+                   select new TaskTrigger
+                   {
+                       StartDay = GetDay(trigger.StartBoundary),
+                       StartTime = GetTime(trigger.StartBoundary)
+                   };
+        }
+
         private static IEnumerable<TaskEventTrigger> GetTaskEventTriggers(TriggerCollection triggers)
         {
             return from trigger in triggers
