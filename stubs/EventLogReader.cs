@@ -3,6 +3,7 @@
  * machine lacks. It reads the one in-process event store, EventStore, that the Task Scheduler and
  * event-logger stand-ins write to. Only the members that TasksController calls, plus the record's
  * id, provider, log, level, time and data. A query's *[EventData[Data='...']] filter is honoured.
+ * Dispose does nothing, as no native handle is held.
  */
 using System;
 using System.Collections.Generic;
@@ -55,7 +56,7 @@ namespace System.Diagnostics.Eventing.Reader
         internal string Query { get; }
     }
 
-    public class EventLogReader
+    public class EventLogReader : IDisposable
     {
         private readonly Queue<EventRecord> matches;
 
@@ -71,10 +72,14 @@ namespace System.Diagnostics.Eventing.Reader
         {
             return matches.Count > 0 ? matches.Dequeue() : null;
         }
+
+        public void Dispose() { }
     }
 
-    public class EventRecord
+    public class EventRecord : IDisposable
     {
+        public void Dispose() { }
+
         public int Id { get; internal set; }
 
         public string ProviderName { get; internal set; }

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics.Eventing.Reader;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Microsoft.Win32.TaskScheduler
 {
@@ -292,6 +293,17 @@ namespace Microsoft.Win32.TaskScheduler
             }
             var select = conditions.Any() ? $"*[System[{string.Join(" and ", conditions)}]]" : "*";
             Subscription = $"<QueryList><Query Id=\"0\" Path=\"{log}\"><Select Path=\"{log}\">{select}</Select></Query></QueryList>";
+        }
+
+        /// <summary>Reads back a subscription of the form SetBasic writes; false for any other.</summary>
+        public bool GetBasic(out string log, out string source, out int? eventId)
+        {
+            var match = Regex.Match(Subscription ?? "", "^<QueryList><Query Id=\"0\" Path=\"([^\"]*)\"><Select Path=\"\\1\">" +
+                @"\*(\[System\[(Provider\[@Name='([^']*)'\])?( and )?(EventID=(\d+))?\]\])?</Select></Query></QueryList>$");
+            log = match.Success ? match.Groups[1].Value : null;
+            source = match.Groups[4].Success ? match.Groups[4].Value : null;
+            eventId = match.Groups[7].Success ? int.Parse(match.Groups[7].Value) : null;
+            return match.Success;
         }
     }
 }

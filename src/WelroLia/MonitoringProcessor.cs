@@ -61,8 +61,7 @@ namespace WelroLia {
 
         private static void ProcessBatteryStatus(HistoryRecord record) {
             // Any failure in here, such as malformed JSON or a null detail list hit during the
-            // checks, ends processing with nothing logged, because this catch swallows it before
-            // ProcessRecord's handler can see it.
+            // checks, is passed on to ProcessRecord's handler, which logs it.
             try {
                 JObject jRecord = record?.MetaData;
 
@@ -92,7 +91,7 @@ namespace WelroLia {
                 // metadata.
                 ProcessBatteryDumpMetaDataModel(json, model);
             } catch {
-                // ignored
+                throw;
             }
         }
 
@@ -124,7 +123,7 @@ namespace WelroLia {
 
                 ProcessWinDSTMetaData(json, model);
             } catch {
-                // ignored
+                throw;
             }
         }
 

@@ -163,9 +163,9 @@ namespace WelroLia {
                 }
             }
 
-            // Without a name=value piece, any piece that contains the name anywhere, such as a
-            // bare SilentMode, counts as true.
-            tmp = customProtocolParameters.FirstOrDefault(a => a.Contains(param, StringComparison.OrdinalIgnoreCase));
+            // Without a name=value piece, a piece that is the bare name, such as SilentMode,
+            // counts as true.
+            tmp = customProtocolParameters.FirstOrDefault(a => a.Equals(param, StringComparison.OrdinalIgnoreCase));
 
             if (tmp != null) {
                 return true;

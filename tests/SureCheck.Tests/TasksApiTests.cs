@@ -55,7 +55,8 @@ namespace SureCheck.Tests
                 description = "changed",
                 arguments = new[] { "-BatteryTest" },
                 weeklyTriggers = new[] { new { startDay = "2026-03-01", startTime = "08:00:00", weeksInterval = 2, daysOfWeek = 34 } },
-                oneTimeTriggers = new[] { new { startDay = "2027-01-01", startTime = "10:00:00" } }
+                oneTimeTriggers = new[] { new { startDay = "2027-01-01", startTime = "10:00:00" } },
+                eventTriggers = new[] { new { log = "Application", source = "SureCheck", eventId = 7 } }
             });
 
             Assert.Equal(HttpStatusCode.Created, response.StatusCode);
@@ -65,6 +66,8 @@ namespace SureCheck.Tests
             var weekly = Assert.Single(changed.WeeklyTriggers);
             Assert.Equal(((short)2, (short)34), (weekly.WeeksInterval, weekly.DaysOfWeek));
             Assert.Equal("2027-01-01", Assert.Single(changed.OneTimeTriggers).StartDay);
+            var ev = Assert.Single(changed.EventTriggers);
+            Assert.Equal(("Application", "SureCheck", (int?)7), (ev.Log, ev.Source, ev.EventId));
             Assert.Equal("0001-01-01T00:00:00", changed.NextRunTime);
         }
 

@@ -244,6 +244,11 @@ namespace SureCheck.Controllers
         private static IEnumerable<Microsoft.Win32.TaskScheduler.Trigger> CreateTriggers(TaskRequest request)
         {
             DateTime? dt;
+            if (request.DailyTriggers.Concat<TaskTrigger>(request.WeeklyTriggers).Concat(request.MonthlyTriggers)
+                .Concat(request.OneTimeTriggers).Concat(request.EventTriggers).Any(t => !GetDateTime(t).HasValue))
+            {
+                yield break;
+            }
             foreach(var d in request.DailyTriggers)
             {
                 dt = GetDateTime(d);
@@ -412,11 +417,14 @@ namespace SureCheck.Controllers
         {
             var query = $"*[EventData[Data='{taskName}']]";
             var eventLogQuery = new EventLogQuery("Microsoft-Windows-TaskScheduler/Operational", PathType.LogName, query);
-            var logReader = new EventLogReader(eventLogQuery);
+            using var logReader = new EventLogReader(eventLogQuery);
             EventRecord eventRecord = logReader.ReadEvent();
             while (eventRecord != null)
             {
-                yield return eventRecord;
+                using (eventRecord)
+                {
+                    yield return eventRecord;
+                }
                 eventRecord = logReader.ReadEvent();
             }
         }
@@ -487,7 +495,9 @@ namespace SureCheck.Controllers
                    let t = trigger as EventTrigger
                    select new TaskEventTrigger
                    {
-                       Log = t.Subscription,
+                       Log = t.GetBasic(out var log, out var source, out var eventId) ? log : t.Subscription,
+                       Source = source,
+                       EventId = eventId
                    };
         }
     }
