@@ -53,7 +53,7 @@ namespace WelroLia {
             } catch (Exception ex) {
                 // An exception reaching this point is logged as an error with event id 418 instead
                 // of being rethrown.
-                var logger = new ToolFrameworkPackage.EventLogger(recordLogname);
+                var logger = new EventLogger(recordLogname);
 
                 logger.Error("Notification", 418L, string.Format("Monitoring Exception: {0}", ex.Message));
             }
@@ -224,7 +224,7 @@ namespace WelroLia {
         }
 
         private static void NotifyBatteryIssue(string json, EventLoggerInstanceId eventId, string reason) {
-            var logger = new ToolFrameworkPackage.EventLogger(recordLogname);
+            var logger = new EventLogger(recordLogname);
 
             // The enum value becomes the numeric event id, so each battery condition is logged
             // under its own id, with the reason text and JSON passed alongside.
@@ -232,11 +232,11 @@ namespace WelroLia {
         }
 
         private static void NotifyStorageIssue(string json) {
-            var logger = new ToolFrameworkPackage.EventLogger(recordLogname);
+            var logger = new EventLogger(recordLogname);
 
-            // Storage failures use the fixed event id 419, beside the 418 used for processing
-            // errors.
-            logger.Information("SmartCheckTest", 419L, "SmartCheckError", json);
+            // Storage failures use the fixed event id SmartCheckError, beside the 418 used for
+            // processing errors.
+            logger.Information("SmartCheckTest", (long)EventLoggerInstanceId.SmartCheckError, "SmartCheckError", json);
         }
 
         private static string AsJson(object o) {

@@ -31,13 +31,10 @@ namespace SureCheck.Controllers
                 return Unauthorized();
             }
 
-            string contentType = "text/html";
-
             // The reader disposes the file stream once the whole page has been read into memory.
             using (StreamReader sr = new StreamReader(fileProvider.GetFileInfo("/index.html").CreateReadStream()))
             {
-                string file = sr.ReadToEnd();
-                return Content(file, contentType);
+                return Content(sr.ReadToEnd(), "text/html");
             }
         }
     }

@@ -111,7 +111,7 @@ namespace SureCheck.Controllers
         /// </summary>
         private Task GetOrCreateSmartCheckTask()
         {
-            string id = "SmartCheckTest".Trim();
+            string id = "SmartCheckTest";
             var task = TaskScheduler.GetTask(id);
             if (task != null)
             {
@@ -175,7 +175,7 @@ namespace SureCheck.Controllers
         /// </summary>
         private Task GetOrCreateBatteryStatusTask()
         {
-            string id = "BatteryStatusTest".Trim();
+            string id = "BatteryStatusTest";
             var task = TaskScheduler.GetTask(id);
             if (task != null)
             {
@@ -544,8 +544,6 @@ namespace SureCheck.Controllers
         /// </summary>
         static bool ProcessIsRunning(List<Process> processes, string commandline)
         {
-            string currentProcessName = current.ProcessName.Trim();
-
             return (null != processes.FirstOrDefault(p =>
                         p.ProcessName.Trim().Equals(currentProcessName, StringComparison.OrdinalIgnoreCase) &&
                        GetCommandLine(p).Equals(commandline, StringComparison.OrdinalIgnoreCase))
@@ -572,8 +570,7 @@ namespace SureCheck.Controllers
         /// </summary>
         static bool IsRunningAsUwp()
         {
-            DesktopBridge.Helpers helpers = new DesktopBridge.Helpers();
-            return helpers.IsRunningAsUwp();
+            return new DesktopBridge.Helpers().IsRunningAsUwp();
         }
     }
 }

@@ -1,6 +1,4 @@
 #pragma warning disable CA1416
-#pragma warning disable CA1416
-#pragma warning disable CA1416
 namespace SureCheck.Controllers
 {
     using WelroLia;
@@ -220,28 +218,26 @@ namespace SureCheck.Controllers
 
             string queryString = string.Format(templateQueryString, path);
 
-            Microsoft.Win32.TaskScheduler.EventTrigger uninstallEventTrigger = new Microsoft.Win32.TaskScheduler.EventTrigger()
+            EventTrigger uninstallEventTrigger = new EventTrigger()
             {
                 Subscription = queryString,
                 Enabled = true
             };
 
-            Microsoft.Win32.TaskScheduler.ExecAction
-                uninstallAction =
-                    new Microsoft.Win32.TaskScheduler.ExecAction()
-                    {
-                        Path = "c:\\windows\\system32\\schtasks.exe",
-                        Arguments = string.Format("/Change /Disable /tn \"{0}\"", path)
-                    };
+            ExecAction uninstallAction = new ExecAction()
+            {
+                Path = "c:\\windows\\system32\\schtasks.exe",
+                Arguments = string.Format("/Change /Disable /tn \"{0}\"", path)
+            };
 
             return TaskScheduler.CreateTask($"Uninstall-{taskName}", $"Disable task {taskName} after uninstallation",
-                new Microsoft.Win32.TaskScheduler.ExecAction[] {uninstallAction },
-                new Microsoft.Win32.TaskScheduler.EventTrigger[] { uninstallEventTrigger },
+                new ExecAction[] {uninstallAction },
+                new EventTrigger[] { uninstallEventTrigger },
                 true,
                 "SYSTEM");
         }
 
-        private static IEnumerable<Microsoft.Win32.TaskScheduler.Trigger> CreateTriggers(TaskRequest request)
+        private static IEnumerable<Trigger> CreateTriggers(TaskRequest request)
         {
             DateTime? dt;
             if (request.DailyTriggers.Concat<TaskTrigger>(request.WeeklyTriggers).Concat(request.MonthlyTriggers)
@@ -306,7 +302,7 @@ namespace SureCheck.Controllers
                 dt = GetDateTime(t);
                 if (dt.HasValue)
                 {
-                    var trigger = new Microsoft.Win32.TaskScheduler.EventTrigger
+                    var trigger = new EventTrigger
                     {
                         StartBoundary = dt.Value
                     };
@@ -357,8 +353,7 @@ namespace SureCheck.Controllers
                     second = int.Parse(times[2]);
                 }
 
-                var dt = new DateTime(year, month, day, hour, minute, second);
-                return dt;
+                return new DateTime(year, month, day, hour, minute, second);
             }
             catch
             {
@@ -502,6 +497,4 @@ namespace SureCheck.Controllers
         }
     }
 }
-#pragma warning restore CA1416
-#pragma warning restore CA1416
 #pragma warning restore CA1416
