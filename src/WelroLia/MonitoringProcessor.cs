@@ -38,7 +38,7 @@ namespace WelroLia {
 
         #region Static Methods
         /// <summary>
-        /// Processes the given history record and creates evenratos for "bad" records
+        /// Processes the given history record and creates event log entries for "bad" records
         /// </summary>
         /// <param name="record">history record from no platform UI</param>
         public static void ProcessRecord(HistoryRecord record) {
@@ -199,13 +199,13 @@ namespace WelroLia {
 
             if (!bdm.BHM.Trim().Equals("0", StringComparison.OrdinalIgnoreCase)) return bhm_notChanged;
 
-            string[] temp = bdm.SerialNumber.Trim().Split(new char[] { ' ' });
+            string[] serialNumberParts = bdm.SerialNumber.Trim().Split(new char[] { ' ' });
 
-            if (temp.Length != 2) return bhm_notChanged;
+            if (serialNumberParts.Length != 2) return bhm_notChanged;
 
             DateTime result;
 
-            if (!DateTime.TryParseExact(temp[1], "yyyy'/'MM'/'dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out result)) return bhm_notChanged;
+            if (!DateTime.TryParseExact(serialNumberParts[1], "yyyy'/'MM'/'dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out result)) return bhm_notChanged;
 
             const int daysForBHM2 = 365;
 

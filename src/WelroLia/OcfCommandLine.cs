@@ -153,10 +153,10 @@ namespace WelroLia {
 
             // A name=value piece wins. Its value is parsed as true or false in any case, and
             // anything else, such as BatteryTest=yes, gives false.
-            string tmp = customProtocolParameters.FirstOrDefault(a => a.StartsWith($"{param}=", StringComparison.OrdinalIgnoreCase));
+            string parameter = customProtocolParameters.FirstOrDefault(a => a.StartsWith($"{param}=", StringComparison.OrdinalIgnoreCase));
 
-            if (tmp != null) {
-                if (bool.TryParse(tmp.Substring(param.Length + 1), out bool value)) {
+            if (parameter != null) {
+                if (bool.TryParse(parameter.Substring(param.Length + 1), out bool value)) {
                     return value;
                 } else {
                     return false;
@@ -165,9 +165,9 @@ namespace WelroLia {
 
             // Without a name=value piece, a piece that is the bare name, such as SilentMode,
             // counts as true.
-            tmp = customProtocolParameters.FirstOrDefault(a => a.Equals(param, StringComparison.OrdinalIgnoreCase));
+            parameter = customProtocolParameters.FirstOrDefault(a => a.Equals(param, StringComparison.OrdinalIgnoreCase));
 
-            if (tmp != null) {
+            if (parameter != null) {
                 return true;
             }
 
@@ -181,10 +181,10 @@ namespace WelroLia {
 
             // A missing value and an unparseable one both give 0, so LaunchPoint=abc reads the
             // same as no LaunchPoint.
-            string tmp = customProtocolParameters.FirstOrDefault(a => a.StartsWith(param + "=", StringComparison.OrdinalIgnoreCase));
+            string parameter = customProtocolParameters.FirstOrDefault(a => a.StartsWith(param + "=", StringComparison.OrdinalIgnoreCase));
 
-            if (tmp != null) {
-                if (int.TryParse(tmp.Substring(param.Length + 1), out int value)) {
+            if (parameter != null) {
+                if (int.TryParse(parameter.Substring(param.Length + 1), out int value)) {
                     return value;
                 } else {
                     return 0;
@@ -199,12 +199,12 @@ namespace WelroLia {
                 return string.Empty;
             }
 
-            string tmp = customProtocolParameters.FirstOrDefault(a => a.StartsWith(param + "=", StringComparison.OrdinalIgnoreCase));
+            string parameter = customProtocolParameters.FirstOrDefault(a => a.StartsWith(param + "=", StringComparison.OrdinalIgnoreCase));
 
-            if (tmp != null) {
+            if (parameter != null) {
                 // Everything after the first equals sign is returned unchanged, so Source=a=b
                 // yields a=b.
-                return tmp.Substring(param.Length + 1);
+                return parameter.Substring(param.Length + 1);
             }
 
             return string.Empty;

@@ -35,8 +35,8 @@ namespace SureCheck.Controllers
             // Uninstall-SmartCheckTest.
             GetOrCreateHpDiagsUninstallTask(smartCheckTask);
 
-            var smartCheckErrorTask = GetOrCreateBatteryStatusTask();
-            GetOrCreateHpDiagsUninstallTask(smartCheckErrorTask);
+            var batteryStatusTask = GetOrCreateBatteryStatusTask();
+            GetOrCreateHpDiagsUninstallTask(batteryStatusTask);
 
             GetOrCreateTaskOnEvent("BatteryStatusTest", EventLoggerInstanceId.BatteryStatusError, "BatteryStatusError", null);
             GetOrCreateTaskOnEvent("BatteryStatusTest", EventLoggerInstanceId.BHM1, "BHM1", null);
@@ -249,7 +249,7 @@ namespace SureCheck.Controllers
             // The XPath filter matches events with EventID 203 from the Task Scheduler provider
             // whose event data equals the monitored task's full path, so only that task's events
             // fire this trigger.
-            EventTrigger taskStartedTrigger = new EventTrigger()
+            EventTrigger uninstallEventTrigger = new EventTrigger()
             {
                 Subscription = "<QueryList>\n" +
                             "    <Query Id=\"0\" Path=\"Microsoft-Windows-TaskScheduler/Operational\">\n" +
@@ -279,7 +279,7 @@ namespace SureCheck.Controllers
                                  id,
                                  $"Disable task {task.Name} after uninstallation",
                                  new[] { action },
-                                 new[] { taskStartedTrigger },
+                                 new[] { uninstallEventTrigger },
                                  true,
                                  userID
                                  );
@@ -302,7 +302,7 @@ namespace SureCheck.Controllers
             // Matches events in the log named in the query that come from provider eventSource and
             // carry the numeric value of eventId, e.g. the LaunchUI member under provider
             // Notification.
-            EventTrigger taskStartedTrigger = new EventTrigger()
+            EventTrigger eventTrigger = new EventTrigger()
             {
                 Subscription = "<QueryList>\n" +
                         "    <Query Id=\"0\" Path=\"HP Diagnostics\">\n" +
@@ -340,7 +340,7 @@ namespace SureCheck.Controllers
                                  id,
                                  id,
                                  new[] { action },
-                                 new[] { taskStartedTrigger },
+                                 new[] { eventTrigger },
                                  true,
                                  userId
                                  );

@@ -408,9 +408,9 @@ namespace SureCheck.Controllers
             return dateTime.TimeOfDay.ToString();
         }
 
-        private static IEnumerable<EventRecord> GetEventRecords(string taskName)
+        private static IEnumerable<EventRecord> GetEventRecords(string taskPath)
         {
-            var query = $"*[EventData[Data='{taskName}']]";
+            var query = $"*[EventData[Data='{taskPath}']]";
             var eventLogQuery = new EventLogQuery("Microsoft-Windows-TaskScheduler/Operational", PathType.LogName, query);
             using var logReader = new EventLogReader(eventLogQuery);
             EventRecord eventRecord = logReader.ReadEvent();
