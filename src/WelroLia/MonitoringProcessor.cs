@@ -62,69 +62,61 @@ namespace WelroLia {
         private static void ProcessBatteryStatus(HistoryRecord record) {
             // Any failure in here, such as malformed JSON or a null detail list hit during the
             // checks, is passed on to ProcessRecord's handler, which logs it.
-            try {
-                JObject jRecord = record?.MetaData;
+            JObject jRecord = record?.MetaData;
 
-                if (jRecord == null) {
-                    return;
-                }
-
-                string json = jRecord.ToString(Formatting.None);
-
-                if (string.IsNullOrEmpty(json)) {
-                    return;
-                }
-
-                // A cheap text check before deserializing, so metadata from another kind of result
-                // is skipped rather than mapped onto the battery model.
-                if (!json.Contains("WelroLia.BatteryDumpMetaData")) {
-                    return;
-                }
-
-                BatteryDumpMetaDataModel model = FromJson<BatteryDumpMetaDataModel>(json);
-
-                if (model == null) {
-                    return;
-                }
-
-                // The compact JSON is passed along so that each log entry includes the full
-                // metadata.
-                ProcessBatteryDumpMetaDataModel(json, model);
-            } catch {
-                throw;
+            if (jRecord == null) {
+                return;
             }
+
+            string json = jRecord.ToString(Formatting.None);
+
+            if (string.IsNullOrEmpty(json)) {
+                return;
+            }
+
+            // A cheap text check before deserializing, so metadata from another kind of result
+            // is skipped rather than mapped onto the battery model.
+            if (!json.Contains("WelroLia.BatteryDumpMetaData")) {
+                return;
+            }
+
+            BatteryDumpMetaDataModel model = FromJson<BatteryDumpMetaDataModel>(json);
+
+            if (model == null) {
+                return;
+            }
+
+            // The compact JSON is passed along so that each log entry includes the full
+            // metadata.
+            ProcessBatteryDumpMetaDataModel(json, model);
         }
 
         private static void ProcessSmartCheck(HistoryRecord record) {
-            try {
-                JObject jRecord = record?.MetaData;
+            JObject jRecord = record?.MetaData;
 
-                if (jRecord == null) {
-                    return;
-                }
-
-                string json = jRecord.ToString(Formatting.None);
-
-                if (string.IsNullOrEmpty(json)) {
-                    return;
-                }
-
-                // The same text check as the battery path, here for the storage-check metadata
-                // type name.
-                if (!json.Contains("WelroLia.WinDSTMetaData")) {
-                    return;
-                }
-
-                WinDSTMetaDataModel model = FromJson<WinDSTMetaDataModel>(json);
-
-                if (model == null) {
-                    return;
-                }
-
-                ProcessWinDSTMetaData(json, model);
-            } catch {
-                throw;
+            if (jRecord == null) {
+                return;
             }
+
+            string json = jRecord.ToString(Formatting.None);
+
+            if (string.IsNullOrEmpty(json)) {
+                return;
+            }
+
+            // The same text check as the battery path, here for the storage-check metadata
+            // type name.
+            if (!json.Contains("WelroLia.WinDSTMetaData")) {
+                return;
+            }
+
+            WinDSTMetaDataModel model = FromJson<WinDSTMetaDataModel>(json);
+
+            if (model == null) {
+                return;
+            }
+
+            ProcessWinDSTMetaData(json, model);
         }
 
         private static void ProcessBatteryDumpMetaDataModel(string json, BatteryDumpMetaDataModel batteryDump) {
